@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using System.Web.Script.Serialization;
 using System.Runtime.InteropServices;
 using System.Media;
+using ExamClock.SharedCore;
 
 namespace ExamClock
 {

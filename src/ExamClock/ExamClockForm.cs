@@ -12,6 +12,8 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Web.Script.Serialization;
+using ExamClock.SharedAI;
+using ExamClock.SharedCore;
 
 namespace ExamClock
 {
@@ -19,11 +21,11 @@ namespace ExamClock
     {
         private const string CURRENT_VERSION_LABEL = "考试时钟2.5.3 (23) 20260603";
         private const int CURRENT_BUILD = 23;
-        private const string GROUP_JSON_URL = "https://updates.example/examclock/group.json";
+        private static readonly string GROUP_JSON_URL = Environment.GetEnvironmentVariable("EXAMCLOCK_GROUP_JSON_URL") ?? "https://updates.example/examclock/group.json";
         private const string UPDATE_SUCCESS_FILENAME = "update_success.json";
         private const string DeveloperTriggerSignalName = "ExamClock.Core.DeveloperTrigger";
         private const int UPDATE_PREPARE_EXIT_CODE = 20;
-        private const string UPDATE_LOG_URL = "https://updates.example/examclock/%E6%9B%B4%E6%96%B0%E6%97%A5%E5%BF%97.txt";
+        private static readonly string UPDATE_LOG_URL = Environment.GetEnvironmentVariable("EXAMCLOCK_UPDATE_LOG_URL") ?? "https://updates.example/examclock/%E6%9B%B4%E6%96%B0%E6%97%A5%E5%BF%97.txt";
         private const string UPDATE_LOG_FILENAME = "考试时钟更新日志.txt";
         private const string FEEDBACK_FORM_URL = "http://feedback.example/form";
         private const int FEEDBACK_PROMPT_DELAY_DAYS = 2;
@@ -174,7 +176,6 @@ namespace ExamClock
         private int entryMargin;
         private SegmentMetrics previewExamMetrics;
         private string activeTab = TabNames[0];
-        private static readonly string[] TabNames = new[] { "基本设定", "弹窗", "护眼", "监控强制策略", "信息" };
 
         public ExamClockForm()
         {
@@ -251,7 +252,7 @@ namespace ExamClock
             };
         }
 
-        private static double GetNowSeconds()
+        private double GetNowSeconds()
         {
             return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000d;
         }

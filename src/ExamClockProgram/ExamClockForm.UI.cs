@@ -5,6 +5,7 @@ using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.IO;
 using System.Windows.Forms;
+using ExamClock.SharedCore;
 
 namespace ExamClock {
     public sealed partial class ExamClockForm {

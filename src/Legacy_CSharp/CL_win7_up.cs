@@ -13,6 +13,7 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using ExamClock;
 using ExamClock.SharedUi;
+using ExamClock.SharedCore;
 
 namespace ExamClock
 {

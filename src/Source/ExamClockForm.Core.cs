@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using ExamClock.SharedUi;
+using ExamClock.SharedCore;
 
 
 namespace ExamClock
@@ -76,7 +77,7 @@ namespace ExamClock
             return SharedFontManager.CreateFont(this.baseDir, Ui(pixelSize * 1.12f), style, GraphicsUnit.Pixel, family);
         }
 
-        private static TextFormatFlags CreateUiCenterFlags()
+        private TextFormatFlags CreateUiCenterFlags()
         {
             return TextFormatFlags.HorizontalCenter
                 | TextFormatFlags.NoPrefix
@@ -94,7 +95,7 @@ namespace ExamClock
                 | TextFormatFlags.NoPadding;
         }
 
-        private static TextFormatFlags CreateUiLeftFlags()
+        private TextFormatFlags CreateUiLeftFlags()
         {
             return TextFormatFlags.EndEllipsis
                 | TextFormatFlags.NoPrefix
@@ -111,7 +112,7 @@ namespace ExamClock
                 | TextFormatFlags.NoPadding;
         }
 
-        private static TextFormatFlags CreateUiWordBreakFlags()
+        private TextFormatFlags CreateUiWordBreakFlags()
         {
             return TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding;
         }

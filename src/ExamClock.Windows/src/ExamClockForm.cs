@@ -8,6 +8,7 @@ using System.Linq;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using ExamClock.SharedUi;
+using ExamClock.SharedCore;
 
 namespace ExamClock
 {

@@ -15,6 +15,7 @@ using System.Web;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using ExamClock.SharedUi;
+using ExamClock.SharedCore;
 
 namespace ExamClock
 {

@@ -681,10 +681,13 @@ namespace ExamClock
 
         private void OpenPathWithSystemDefault(string targetPath)
         {
+            // Mono's shell execute does not reach the desktop's opener: on Unix the path or URL goes to xdg-open.
+            bool unix = Environment.OSVersion.Platform == PlatformID.Unix;
             Process.Start(new ProcessStartInfo
             {
-                FileName = targetPath,
-                UseShellExecute = true
+                FileName = unix ? "xdg-open" : targetPath,
+                Arguments = unix ? QuoteArg(targetPath) : string.Empty,
+                UseShellExecute = !unix
             });
         }
 

@@ -189,7 +189,7 @@ namespace ExamClock.Tests
         /// <summary>
         /// Runs <paramref name="act"/> and answers, in order, each modal dialog that it opens; returns what each dialog said.
         /// </summary>
-        public List<string> Answering(Action act, params Action<Form>[] answers)
+        public static List<string> Answering(Action act, params Action<Form>[] answers)
         {
             var seen = new List<Form>();
             var said = new List<string>();

@@ -138,11 +138,11 @@ namespace ExamClock.Tests
                 clock.OpenTab("系统");
                 clock.Click("set_shutdown_time");
                 Type(clock, Keys.D2, Keys.D4, Keys.D0, Keys.D0);
-                var said = clock.Answering(() => clock.Key(Keys.Enter), dialog => ClockDriver.Press(dialog, DialogResult.OK));
+                var said = ClockDriver.Answering(() => clock.Key(Keys.Enter), dialog => ClockDriver.Press(dialog, DialogResult.OK));
                 Assert.Contains("请输入有效时间，小时 00-23，分钟 00-59。", said.Single());
 
                 Type(clock, Keys.Tab, Keys.Back, Keys.Back, Keys.D1, Keys.D2, Keys.Back, Keys.Back, Keys.D6, Keys.D0);
-                said = clock.Answering(() => clock.Key(Keys.Enter), dialog => ClockDriver.Press(dialog, DialogResult.OK));
+                said = ClockDriver.Answering(() => clock.Key(Keys.Enter), dialog => ClockDriver.Press(dialog, DialogResult.OK));
                 Assert.Contains("请输入有效时间，小时 00-23，分钟 00-59。", said.Single());
                 Assert.Equal(string.Empty, clock.Settings.scheduled_shutdown_time);
 
@@ -165,15 +165,15 @@ namespace ExamClock.Tests
             using (var clock = new ClockDriver())
             {
                 clock.OpenTab("系统");
-                var said = clock.Answering(() => clock.Click("set_smart_start_reference_level", "3"), dialog => ClockDriver.Press(dialog, DialogResult.OK));
+                var said = ClockDriver.Answering(() => clock.Click("set_smart_start_reference_level", "3"), dialog => ClockDriver.Press(dialog, DialogResult.OK));
                 Assert.Contains("经长期验证，15分钟为最理想的启动时间", said.Single());
                 Assert.Equal(1, clock.Settings.smart_start_reference_level);
 
-                said = clock.Answering(() => clock.Click("set_smart_start_reference_level", "0"), dialog => ClockDriver.Press(dialog, DialogResult.OK));
+                said = ClockDriver.Answering(() => clock.Click("set_smart_start_reference_level", "0"), dialog => ClockDriver.Press(dialog, DialogResult.OK));
                 Assert.Single(said);
                 Assert.Equal(1, clock.Settings.smart_start_reference_level);
 
-                said = clock.Answering(() => clock.Click("set_smart_start_reference_level", "0"));
+                said = ClockDriver.Answering(() => clock.Click("set_smart_start_reference_level", "0"));
                 Assert.Empty(said);
                 Assert.Equal(0, clock.Settings.smart_start_reference_level);
             }

@@ -15,7 +15,7 @@ namespace ExamClock.Tests
             using (var clock = new ClockDriver())
             {
                 clock.OpenTab("时间");
-                clock.Answering(() => clock.Click("set_ntp_server"), dialog =>
+                ClockDriver.Answering(() => clock.Click("set_ntp_server"), dialog =>
                 {
                     ClockDriver.AllControls(dialog).OfType<TextBox>().Single().Text = "127.0.0.1";
                     ClockDriver.Click(dialog, "确定");
@@ -42,7 +42,7 @@ namespace ExamClock.Tests
             {
                 clock.OpenTab("时间");
                 clock.Click("toggle_classisland");
-                clock.Answering(() => clock.Click("choose_classisland_file"), dialog =>
+                ClockDriver.Answering(() => clock.Click("choose_classisland_file"), dialog =>
                 {
                     ClockDriver.AllControls(dialog).OfType<ComboBox>().First(box => box.GetType() == typeof(ComboBox) && box.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
                     ClockDriver.Click(dialog, "Open");

@@ -260,8 +260,8 @@ namespace ExamClock.Tests
         {
             if (!Form.IsDisposed)
             {
-                Set("allowExit", true);
-                Form.Close();
+                // The program's own exit, which also stops the form's timers.
+                Call("ExitApp");
                 Form.Dispose();
             }
             Pump(0.05);

@@ -162,7 +162,7 @@ namespace ExamClock.Tests
             Pump(0.05);
         }
 
-        public void Keys(params string[] numpadKeys)
+        public void PressNumpad(params string[] numpadKeys)
         {
             foreach (string key in numpadKeys)
             {

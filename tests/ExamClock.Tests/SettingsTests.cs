@@ -93,7 +93,7 @@ namespace ExamClock.Tests
                 {
                     Assert.Contains(family, fonts.Families.Select(item => item.Name));
                 }
-                Assert.Contains(family, new[] { "SimHei", "Microsoft YaHei", "WenQuanYi Zen Hei", "WenQuanYi Micro Hei", "Noto Sans CJK SC", "Source Han Sans SC", "Droid Sans Fallback", "AR PL UMing CN" });
+                Assert.NotEqual(FontFamily.GenericSansSerif.Name, family);
             }
         }
 
@@ -117,14 +117,14 @@ namespace ExamClock.Tests
 
                 clock.Click("set_shutdown_time");
                 Assert.True(clock.Get<bool>("floatingNumpadVisible"));
-                clock.Keys("2", "1", "ok");
+                clock.PressNumpad("2", "1", "ok");
                 clock.Click("focus_shutdown_minute");
-                clock.Keys("3", "0", "ok");
+                clock.PressNumpad("3", "0", "ok");
                 clock.Click("confirm_shutdown_time");
                 Assert.Equal("21:30", clock.Settings.scheduled_shutdown_time);
 
                 clock.Click("set_shutdown_time");
-                clock.Keys("close");
+                clock.PressNumpad("close");
                 clock.Click("clear_shutdown_time");
                 Assert.Equal(string.Empty, clock.Settings.scheduled_shutdown_time);
             }

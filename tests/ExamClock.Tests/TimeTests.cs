@@ -94,7 +94,7 @@ namespace ExamClock.Tests
             {
                 clock.OpenTab("时间");
                 clock.Click("set_manual_broadcast_time");
-                clock.Keys("1", "2", "dot", "5", "sign", "ok");
+                clock.PressNumpad("1", "2", "dot", "5", "sign", "ok");
                 LocalSettings saved = clock.Settings;
                 Assert.Equal(-12.5f, saved.manual_broadcast_offset_seconds);
                 Assert.Equal(DateTime.Now.ToString("yyyy-MM-dd"), saved.manual_broadcast_date);
@@ -117,23 +117,23 @@ namespace ExamClock.Tests
             {
                 clock.OpenTab("时间");
                 clock.Click("set_manual_broadcast_time");
-                clock.Keys("2", "5", "0", "dot", "7", "7");
+                clock.PressNumpad("2", "5", "0", "dot", "7", "7");
                 Assert.Equal("25.7", clock.Get<string>("floatingNumpadValue"));
-                clock.Keys("sign", "sign", "sign");
+                clock.PressNumpad("sign", "sign", "sign");
                 Assert.Equal("-25.7", clock.Get<string>("floatingNumpadValue"));
-                clock.Keys("back", "back", "back", "back", "2", "0", "0", "ok");
+                clock.PressNumpad("back", "back", "back", "back", "2", "0", "0", "ok");
                 Assert.Equal(-200f, clock.Settings.manual_broadcast_offset_seconds);
 
                 clock.Click("set_manual_broadcast_time");
                 Assert.Equal("-200", clock.Get<string>("floatingNumpadValue"));
-                clock.Keys("back", "back", "back", "back", "ok");
+                clock.PressNumpad("back", "back", "back", "back", "ok");
                 Assert.Equal(string.Empty, clock.Settings.manual_broadcast_date);
 
                 clock.Click("set_manual_broadcast_time");
-                clock.Keys("5", "ok");
+                clock.PressNumpad("5", "ok");
                 Assert.Equal(5f, clock.Settings.manual_broadcast_offset_seconds);
                 clock.Click("set_manual_broadcast_time");
-                clock.Keys("back", "0", "ok");
+                clock.PressNumpad("back", "0", "ok");
                 Assert.Equal(string.Empty, clock.Settings.manual_broadcast_date);
                 Assert.Equal(0f, Offset(clock));
             }

@@ -48,7 +48,7 @@ namespace ExamClock.SharedAI
 
         public static IEnumerable<string> GetStoragePaths(string baseDir)
         {
-            return new[] { Path.Combine(baseDir, UsageFileName) };
+            return new[] { UsagePath(baseDir) };
         }
 
         public static AiUsageSnapshot LoadSnapshotForDisplay(string baseDir, DateTime now)
@@ -92,18 +92,23 @@ namespace ExamClock.SharedAI
                     {
                         record.standard_used++;
                     }
-                    JsonHelper.WriteToFile(Path.Combine(baseDir, UsageFileName), record);
+                    JsonHelper.WriteToFile(UsagePath(baseDir), record);
                 }
 
                 return new AiQuotaReservation { Success = true, Tier = normalized, Snapshot = ToSnapshot(record) };
             }
         }
 
+        private static string UsagePath(string baseDir)
+        {
+            return Path.Combine(baseDir, UsageFileName);
+        }
+
         private static AiUsageRecord LoadRecord(string baseDir, DateTime now)
         {
             DateTime day = now.Date;
             string weekStart = day.AddDays(-(((int)day.DayOfWeek + 6) % 7)).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-            AiUsageRecord record = JsonHelper.ReadFromFile<AiUsageRecord>(Path.Combine(baseDir, UsageFileName));
+            AiUsageRecord record = JsonHelper.ReadFromFile<AiUsageRecord>(UsagePath(baseDir));
             return record != null && record.week_start == weekStart ? record : new AiUsageRecord { week_start = weekStart };
         }
 

@@ -49,8 +49,7 @@ namespace ExamClock.SharedCore
                 normal_mode_size = "medium",
                 update_channel = "release",
                 smart_start_reference_level = 1,
-                prevent_seewo_screensaver = true,
-                device_code = DeviceCodeHelper.Generate()
+                prevent_seewo_screensaver = true
             };
             settings.Sanitize();
             return settings;

@@ -81,11 +81,43 @@ namespace ExamClock.Tests
                 ClockDriver.Pump(3, () => File.Exists(ClockDriver.OpenedLog));
                 Assert.True(File.Exists(ClockDriver.OpenedLog));
 
+                File.Delete(ClockDriver.OpenedLog);
+                Assert.Equal("已为你打开历史更新日志，并切换到普通模式，并设置普通模式字号为中。", Ask(clock, "帮我切换到普通模式并把字号调到中然后打开更新日志"));
+                Assert.Equal("normal", clock.Settings.theme_mode);
+                Assert.Equal("medium", clock.Settings.normal_mode_size);
+                ClockDriver.Pump(3, () => File.Exists(ClockDriver.OpenedLog));
+                Assert.True(File.Exists(ClockDriver.OpenedLog));
+
                 Assert.Equal("已为你开启沉浸显示。", Ask(clock, "帮我开启沉浸显示"));
                 Assert.True(clock.Settings.immersive_display);
                 Assert.Equal(requests, AssistantService.Requests);
                 Assert.False(File.Exists(ClockDriver.PathOf("ai_usage.json")));
             }
+        }
+
+        [Fact]
+        public void Input_gives_up_the_keyboard_when_blurred_so_that_clicks_on_the_face_reach_the_strict_exit()
+        {
+            using (var clock = new ClockDriver(null, "control_sync_state.json", FetchedSync, "control_runtime.json", ControlTests.Runtime("strict", 12, true, true, false, 10)))
+            {
+                Assert.Equal("答：hi", Ask(clock, "hi"));
+                Assert.True(clock.Get<TextBox>("aiInputBox").Focused);
+                ClickFace(clock);
+                Assert.False(clock.Get<TextBox>("aiInputBox").Focused);
+                ClockDriver.Pump(3.1);
+                for (int i = 0; i < 10; i++)
+                {
+                    ClickFace(clock);
+                }
+                Assert.True(clock.Closed);
+            }
+        }
+
+        // A press of the button as the window receives it from the desktop, so that the toolkit's own focus handling runs too.
+        private static void ClickFace(ClockDriver clock)
+        {
+            clock.Call("WndProc", Message.Create(clock.Form.Handle, 0x0201, (IntPtr)1, (IntPtr)((500 << 16) | 900)));
+            ClockDriver.Pump(0.05);
         }
 
         [Fact]

@@ -68,7 +68,7 @@ namespace ExamClock
                 {
                     AddUniqueAiCommand(commands, new AiCommand { Name = "set_font_size", Value = "large" });
                 }
-                else if (ContainsAny(target, "中等", "中号", "默认", "恢复"))
+                else if (ContainsAny(target, "中等", "中号", "调到中", "默认", "恢复"))
                 {
                     AddUniqueAiCommand(commands, new AiCommand { Name = "set_font_size", Value = "medium" });
                 }
@@ -228,7 +228,7 @@ namespace ExamClock
                     {
                         normalized.Value = "large";
                     }
-                    else if (ContainsAny(text, "中等", "中号", "默认", "恢复"))
+                    else if (ContainsAny(text, "中等", "中号", "调到中", "默认", "恢复"))
                     {
                         normalized.Value = "medium";
                     }

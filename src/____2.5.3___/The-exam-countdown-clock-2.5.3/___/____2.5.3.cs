@@ -173,6 +173,13 @@ namespace ExamClock
         private void BlurAiInput()
         {
             if (aiInputBox != null) this.ActiveControl = null;
+            if (aiInputBox != null && aiInputBox.Focused)
+            {
+                // Mono ignores a null ActiveControl and keeps the focus in the box: the form takes it while the box is disabled.
+                aiInputBox.Enabled = false;
+                this.Focus();
+                aiInputBox.Enabled = true;
+            }
             aiInputFocused = false;
             RequestRedraw(true);
         }

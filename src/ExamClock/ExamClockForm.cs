@@ -663,7 +663,8 @@ namespace ExamClock
 
         private ControlRuntimeState GetActiveControlRuntimeState(bool refresh = false)
         {
-            if (refresh || currentControlRuntime == null || !currentControlRuntime.IsActive(GetCalibratedBaseNow()))
+            if (refresh || currentControlRuntime == null || !currentControlRuntime.IsActive(GetCalibratedBaseNow()) ||
+                GetNowSeconds() - cachedControlRuntimeCheckedAt >= 0.75)
             {
                 currentControlRuntime = LoadControlRuntimeState(refresh);
             }

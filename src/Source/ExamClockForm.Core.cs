@@ -30,7 +30,7 @@ namespace ExamClock
             this.innerPadY = Math.Max(14, (int)((double)this.segT * 0.65f));
             this.rightSafePad = Math.Max(22, (int)((double)this.segT * 1.0f));
             this.borderW = Math.Max(3, (int)((double)this.segT * 0.16f));
-            this.noteFontSize = Math.Max(UPDATE_PREPARE_EXIT_CODE, (int)((double)this.segT * 0.8f));
+            this.noteFontSize = Math.Max(20, (int)((double)this.segT * 0.8f));
             this.cornerTextSize = Math.Max(28, (int)((double)this.segT * 1.15f));
             this.clockW = 6 * this.digitW + 5 * this.gap + 2 * this.colonW;
             this.clockH = this.digitH;

@@ -108,7 +108,7 @@ namespace ExamClock.Tests
         }
 
         [Fact]
-        public void Control_runtime_ends_at_active_until_ts()
+        public void Control_runtime_ends_at_active_until_ts_or_when_its_file_is_removed()
         {
             using (var clock = new ClockDriver(settings => settings.theme_mode = "normal", "control_runtime.json", Runtime("exam_strict", 12, true, true, true, -1)))
             {
@@ -121,6 +121,15 @@ namespace ExamClock.Tests
                 ClockDriver.Pump(3);
                 Assert.Null(clock.Call("GetActiveControlRuntimeState", true));
                 Assert.False((bool)clock.Call("IsExamMode"));
+
+                // The Core ends a control early by removing its file.
+                File.WriteAllText(ClockDriver.PathOf("control_runtime.json"), Runtime("exam_strict", 13, true, true, true, 10));
+                ClockDriver.Pump(2, () => (bool)clock.Call("IsExamMode"));
+                Assert.True((bool)clock.Call("IsStrictRuntimeActive", false));
+                File.Delete(ClockDriver.PathOf("control_runtime.json"));
+                ClockDriver.Pump(2, () => !(bool)clock.Call("IsExamMode"));
+                Assert.False((bool)clock.Call("IsExamMode"));
+                Assert.False((bool)clock.Call("IsStrictRuntimeActive", false));
             }
         }
 

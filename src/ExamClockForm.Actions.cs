@@ -37,16 +37,16 @@ namespace ExamClock
         private void DrawBroadcastHelpOverlay(Graphics g)
         {
             AddClickRegion(0f, 0f, screenW, screenH, "dismiss_broadcast_help", null);
-            using (SolidBrush brush2 = new SolidBrush(Color.FromArgb(156, 0, 0, 0)))
+            using (SolidBrush overlayBrush = new SolidBrush(Color.FromArgb(156, 0, 0, 0)))
             {
-                g.FillRectangle(brush2, 0, 0, screenW, screenH);
+                g.FillRectangle(overlayBrush, 0, 0, screenW, screenH);
             }
-            string text2 = "该功能针对学校校园广播铃声不准时的情况而设计\n增大偏移以抵消铃声提前，减小偏移以抵消铃声滞后。\nClassisland是一款为教室一体机设计的开源课表程序，推荐您为班级电脑安装该程序。\n如果您安装了该程序，可获取其Setting配置文件，从而每日同步学校铃声精准偏移";
+            string helpText = "该功能针对学校校园广播铃声不准时的情况而设计\n增大偏移以抵消铃声提前，减小偏移以抵消铃声滞后。\nClassisland是一款为教室一体机设计的开源课表程序，推荐您为班级电脑安装该程序。\n如果您安装了该程序，可获取其Setting配置文件，从而每日同步学校铃声精准偏移";
             float panelW = Math.Min(Ui(560f), screenW - Ui(80f));
-            using (Font font3 = CreateUiFont(13f, FontStyle.Regular, "SimHei"))
+            using (Font helpFont = CreateUiFont(13f, FontStyle.Regular, "SimHei"))
             {
                 int maxTextW = (int)Math.Max(Ui(260f), panelW - Ui(44f));
-                Size textSize = TextRenderer.MeasureText(text2, font3, new Size(maxTextW, 4000), TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
+                Size textSize = TextRenderer.MeasureText(helpText, helpFont, new Size(maxTextW, 4000), TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
                 float panelH = Math.Min(screenH - Ui(120f), Math.Max(Ui(154f), textSize.Height + Ui(38f)));
                 float panelX = (screenW - panelW) / 2f;
                 float panelY = (screenH - panelH) / 2f;
@@ -59,7 +59,7 @@ namespace ExamClock
                         {
                             g.FillPath(panelBrush, panelPath);
                             g.DrawPath(panelPen, panelPath);
-                            DrawUiText(g, text2, font3, Color.White, new RectangleF(panelX + Ui(22f), panelY + Ui(16f), panelW - Ui(44f), panelH - Ui(26f)), CreateUiWordBreakFlags());
+                            DrawUiText(g, helpText, helpFont, Color.White, new RectangleF(panelX + Ui(22f), panelY + Ui(16f), panelW - Ui(44f), panelH - Ui(26f)), CreateUiWordBreakFlags());
                         }
                     }
                 }
@@ -875,8 +875,8 @@ namespace ExamClock
         {
             try
             {
-                Process[] array = Process.GetProcessesByName("ExamClock.Core");
-                if (array.Length != 0)
+                Process[] running = Process.GetProcessesByName("ExamClock.Core");
+                if (running.Length != 0)
                 {
                     return;
                 }

@@ -884,13 +884,13 @@ namespace ExamClock
                     else
                     {
                         string sign = current.StartsWith("-", StringComparison.Ordinal) ? "-" : string.Empty;
-                        string corePart = digits + key;
-                        corePart = corePart.TrimStart('0');
-                        if (corePart.Length == 0)
+                        string integerPart = digits + key;
+                        integerPart = integerPart.TrimStart('0');
+                        if (integerPart.Length == 0)
                         {
-                            corePart = "0";
+                            integerPart = "0";
                         }
-                        current = sign + corePart;
+                        current = sign + integerPart;
                     }
                 }
 

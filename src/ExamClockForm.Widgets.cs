@@ -15,7 +15,7 @@ namespace ExamClock
     {
         void DrawSegmentText(Graphics g, float x, float y, string text, Color color, SegmentMetrics metrics = null)
         {
-            SegmentMetrics m = MetricPack(metrics);
+            SegmentMetrics m = ResolveSegmentMetrics(metrics);
             float cx = x;
             string s = text;
             for (int i = 0; i < s.Length; i++)
@@ -244,15 +244,15 @@ namespace ExamClock
                 x = Math.Max(Ui(14f), Math.Min(screenW - width - Ui(14f), x));
                 y = Math.Max(Ui(14f), Math.Min(screenH - height - Ui(14f), y));
                 bool on = ((int)((now - localExitHintFlashStart) / 0.18)) % 2 == 0;
-                Color fill1 = isRegionHint
+                Color fillColor = isRegionHint
                     ? (on ? Color.FromArgb(28, 84, 128) : Color.FromArgb(24, 62, 96))
                     : (on ? Color.FromArgb(88, 58, 16) : Color.FromArgb(72, 46, 12));
-                Color border1 = isRegionHint
+                Color borderColor = isRegionHint
                     ? Color.FromArgb(136, 206, 255)
                     : Color.FromArgb(255, 210, 92);
                 using (SolidBrush shadow = new SolidBrush(Color.FromArgb(96, 0, 0, 0)))
-                using (SolidBrush fill = new SolidBrush(fill1))
-                using (Pen border = new Pen(border1, Ui(1.6f)))
+                using (SolidBrush fill = new SolidBrush(fillColor))
+                using (Pen border = new Pen(borderColor, Ui(1.6f)))
                 {
                     g.FillRectangle(shadow, x + Ui(3f), y + Ui(4f), width, height);
                     g.FillRectangle(fill, x, y, width, height);

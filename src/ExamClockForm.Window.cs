@@ -697,7 +697,7 @@ namespace ExamClock
             TopMost = false;
         }
 
-        private SegmentMetrics MetricPack(SegmentMetrics metrics = null)
+        private SegmentMetrics ResolveSegmentMetrics(SegmentMetrics metrics = null)
         {
             return metrics ?? new SegmentMetrics
             {
@@ -749,7 +749,7 @@ namespace ExamClock
 
         private PointF[] SegPolygon(float x, float y, char seg, SegmentMetrics metrics = null)
         {
-            SegmentMetrics m = this.MetricPack(metrics);
+            SegmentMetrics m = this.ResolveSegmentMetrics(metrics);
             int digitW = m.digit_w;
             int digitH = m.digit_h;
             int segT = m.seg_t;
@@ -786,7 +786,7 @@ namespace ExamClock
 
         private void DrawSegmentDigit(Graphics g, float x, float y, char ch, Color color, SegmentMetrics metrics = null)
         {
-            SegmentMetrics m = this.MetricPack(metrics);
+            SegmentMetrics m = this.ResolveSegmentMetrics(metrics);
             string active;
             if (!Segments.TryGetValue(ch, out active))
             {
@@ -830,7 +830,7 @@ namespace ExamClock
 
         private void DrawSegmentColon(Graphics g, float x, float y, Color color, SegmentMetrics metrics = null)
         {
-            SegmentMetrics m = this.MetricPack(metrics ?? new SegmentMetrics
+            SegmentMetrics m = this.ResolveSegmentMetrics(metrics ?? new SegmentMetrics
             {
                 digit_h = this.digitH,
                 seg_t = this.segT,

@@ -36,7 +36,7 @@ namespace ExamClock
 
         private void DrawBroadcastHelpOverlay(Graphics g)
         {
-            AddClickRegion(0f, 0f, screenW, screenH, "dismiss_broadcast_help", null);
+            AddClickRegion(0f, 0f, screenW, screenH, "dismiss_broadcast_help");
             using (SolidBrush overlayBrush = new SolidBrush(Color.FromArgb(156, 0, 0, 0)))
             {
                 g.FillRectangle(overlayBrush, 0, 0, screenW, screenH);
@@ -70,7 +70,7 @@ namespace ExamClock
         {
             redrawPending = false;
             base.OnPaint(e);
-            HintInfo hintInfo = GetHintInfo(null);
+            HintInfo hintInfo = GetHintInfo();
             string timeText = CurrentTimeText();
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
             e.Graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
@@ -78,8 +78,7 @@ namespace ExamClock
             e.Graphics.Clear(Color.Black);
             clickRegions.Clear();
             settingsRect = RectangleF.Empty;
-            bool isExamMode = IsExamMode();
-            if (isExamMode)
+            if (IsExamMode())
             {
                 DrawExamMode(e.Graphics, timeText, hintInfo);
             }
@@ -154,8 +153,7 @@ namespace ExamClock
 
         private void HandleAction(ClickRegion region)
         {
-            string action = region.Action;
-            switch (action)
+            switch (region.Action)
             {
                 case "tab":
                     activeTab = region.Payload;
@@ -255,7 +253,7 @@ namespace ExamClock
                     FocusAiInput();
                     if (aiInputBox != null)
                     {
-                        aiInputBox.Text = (region.Payload ?? string.Empty);
+                        aiInputBox.Text = region.Payload ?? string.Empty;
                         aiInputBox.SelectionStart = aiInputBox.TextLength;
                     }
                     aiSuggestionVisibleUntil = 0.0;
@@ -275,9 +273,9 @@ namespace ExamClock
                     RequestRedraw(true);
                     break;
                 case "select_ai_model":
-                    configData.ai_model = (string.IsNullOrWhiteSpace(region.Payload) ? "standard" : region.Payload);
+                    configData.ai_model = string.IsNullOrWhiteSpace(region.Payload) ? "standard" : region.Payload;
                     configData.Sanitize();
-                    SaveLocalSettings(null);
+                    SaveLocalSettings();
                     aiModelMenuVisible = false;
                     aiReplyVisibleUntil = 0.0;
                     RequestRedraw(true);
@@ -305,9 +303,8 @@ namespace ExamClock
                     RequestRedraw(true);
                     break;
                 case "toggle_settings":
-                    bool nextVisible = !settingsVisible;
-                    settingsVisible = nextVisible;
-                    if (nextVisible && ShouldShowFeedbackPrompt())
+                    settingsVisible = !settingsVisible;
+                    if (settingsVisible && ShouldShowFeedbackPrompt())
                     {
                         activeTab = "关于";
                     }
@@ -362,8 +359,7 @@ namespace ExamClock
 
         private void ExecuteDeveloperAction(string action)
         {
-            string trimmed = (action ?? string.Empty).Trim().ToLowerInvariant();
-            switch (trimmed)
+            switch ((action ?? string.Empty).Trim().ToLowerInvariant())
             {
                 case "seewo_guard":
                     TriggerDeveloperSeewoGuard();
@@ -391,7 +387,7 @@ namespace ExamClock
                 ShowProtectedPopup(popupForm);
             }
             lastForceTopmostTime = 0.0;
-            MaybeForceTopmost(new double?(GetNowSeconds()));
+            MaybeForceTopmost(GetNowSeconds());
         }
 
         private void TriggerDeveloperSeewoGuard()
@@ -407,7 +403,7 @@ namespace ExamClock
 
         private void SignalCoreDeveloperTriggerAsync()
         {
-            ThreadPool.QueueUserWorkItem(delegate (object _)
+            ThreadPool.QueueUserWorkItem(_ =>
             {
                 for (int i = 0; i < 10; i++)
                 {
@@ -448,11 +444,11 @@ namespace ExamClock
                 temp_settings = new ControlSettingsPatch(),
                 control_mode = normalizedMode,
                 foreground_mode = true,
-                strict_mode = (normalizedMode == "strict" || normalizedMode == "exam_strict"),
-                force_exam_mode = (normalizedMode == "exam_strict"),
+                strict_mode = normalizedMode == "strict" || normalizedMode == "exam_strict",
+                force_exam_mode = normalizedMode == "exam_strict",
                 active_until_ts = timeNow.AddMinutes(10.0).ToUnixTimeSeconds()
             };
-            JsonHelper.WriteToFile<ControlRuntimeState>(controlRuntimePath, runtime);
+            JsonHelper.WriteToFile(controlRuntimePath, runtime);
             currentControlRuntime = null;
             controlRuntimeCacheLoaded = false;
             cachedControlRuntimeWriteStamp = string.Empty;
@@ -469,19 +465,14 @@ namespace ExamClock
             {
                 return;
             }
-            DialogResult result = ShowProtectedMessageBox("退出后将只消除当前正在进行的这个时间编号，并解除当前集控模式状态", "紧急终止程序", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
-            if (result != DialogResult.Yes)
+            if (ShowProtectedMessageBox("退出后将只消除当前正在进行的这个时间编号，并解除当前集控模式状态", "紧急终止程序", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
             {
                 return;
             }
             ControlSyncState syncState = LoadControlSyncState();
-            bool isDeveloperTime = IsDeveloperControlTimeNo(runtime.active_time_no);
-            if (!isDeveloperTime)
+            if (!IsDeveloperControlTimeNo(runtime.active_time_no))
             {
-                syncState.pending_time_actions = syncState.pending_time_actions.Where(delegate (ControlTimeAction item)
-                {
-                    return item == null || item.time_no != runtime.active_time_no;
-                }).ToList<ControlTimeAction>();
+                syncState.pending_time_actions = syncState.pending_time_actions.Where(item => item == null || item.time_no != runtime.active_time_no).ToList();
                 if (runtime.active_time_no > syncState.last_executed_time_no)
                 {
                     syncState.last_executed_time_no = runtime.active_time_no;
@@ -489,7 +480,7 @@ namespace ExamClock
                 if (runtime.active_time_no > configData.last_executed_time_no)
                 {
                     configData.last_executed_time_no = runtime.active_time_no;
-                    SaveLocalSettings(null);
+                    SaveLocalSettings();
                 }
             }
             SaveControlSyncState(syncState);
@@ -500,7 +491,7 @@ namespace ExamClock
         private void HandleToggleTimeCalibration()
         {
             configData.time_calibration_enabled = !configData.time_calibration_enabled;
-            SaveLocalSettings(null);
+            SaveLocalSettings();
             if (configData.time_calibration_enabled)
             {
                 SyncTimeCalibrationOnStartupAsync();
@@ -511,7 +502,7 @@ namespace ExamClock
         private void HandleToggleClassisland()
         {
             configData.use_classisland_offset = !configData.use_classisland_offset;
-            SaveLocalSettings(null);
+            SaveLocalSettings();
             LoadClassislandOffsetOnce();
             RequestRedraw(true);
         }
@@ -521,7 +512,7 @@ namespace ExamClock
             if (!string.IsNullOrWhiteSpace(configData.classisland_settings_path))
             {
                 configData.classisland_settings_path = string.Empty;
-                SaveLocalSettings(null);
+                SaveLocalSettings();
                 LoadClassislandOffsetOnce();
                 RequestRedraw(true);
                 return;
@@ -532,7 +523,7 @@ namespace ExamClock
                 return;
             }
             configData.classisland_settings_path = selected;
-            SaveLocalSettings(null);
+            SaveLocalSettings();
             LoadClassislandOffsetOnce();
             RequestRedraw(true);
         }
@@ -540,19 +531,19 @@ namespace ExamClock
         private void HandleSetNtpServer()
         {
             SuspendTopmostTemporarily(90);
-            string inputValue=null;
+            string inputValue;
             using (EnterDialogForegroundSuppression())
             {
                 inputValue = PromptDialogs.ShowSingleLineInput(this, "设置 NTP 服务器", "请输入时间校准使用的 NTP 服务器地址。", configData.ntp_server, "例如 ntp.aliyun.com");
             }
             lastForceTopmostTime = 0.0;
-            MaybeForceTopmost(new double?(GetNowSeconds()));
+            MaybeForceTopmost(GetNowSeconds());
             if (inputValue == null)
             {
                 return;
             }
-            configData.ntp_server = (string.IsNullOrWhiteSpace(inputValue) ? "ntp.aliyun.com" : inputValue.Trim());
-            SaveLocalSettings(null);
+            configData.ntp_server = string.IsNullOrWhiteSpace(inputValue) ? "ntp.aliyun.com" : inputValue.Trim();
+            SaveLocalSettings();
             if (configData.time_calibration_enabled)
             {
                 SyncTimeCalibrationOnStartupAsync();
@@ -578,19 +569,19 @@ namespace ExamClock
                 switch (updateResult.Status)
                 {
                     case "dev":
-                        ShowProtectedMessageBox(updateResult.Payload, "更新提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                        ShowProtectedMessageBox(updateResult.Payload, "更新提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         break;
                     case "missing":
-                        ShowProtectedMessageBox(updateResult.Payload, "更新提示", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                        ShowProtectedMessageBox(updateResult.Payload, "更新提示", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         break;
                     case "ready":
                         ShowPreparedUpdatePopup(updateResult.Pending ?? LoadPendingUpdateInfo());
                         break;
                     case "latest":
-                        ShowProtectedMessageBox(updateResult.Payload, "更新提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                        ShowProtectedMessageBox(updateResult.Payload, "更新提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         break;
                     default:
-                        ShowProtectedMessageBox(updateResult.Payload, "更新提示", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                        ShowProtectedMessageBox(updateResult.Payload, "更新提示", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         break;
                 }
             }
@@ -610,7 +601,7 @@ namespace ExamClock
                 {
                     Interval = 120
                 };
-                launchTimer.Tick += delegate (object s, EventArgs e)
+                launchTimer.Tick += delegate
                 {
                     launchTimer.Stop();
                     launchTimer.Dispose();
@@ -620,7 +611,7 @@ namespace ExamClock
             }
             catch
             {
-                ShowProtectedMessageBox("查看历史更新日志失败。", "查看历史更新日志", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                ShowProtectedMessageBox("查看历史更新日志失败。", "查看历史更新日志", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -639,7 +630,7 @@ namespace ExamClock
             {
                 feedbackFormPendingReturn = false;
                 feedbackFormLostFocus = false;
-                ShowProtectedMessageBox("打开问题反馈页面失败。", "问题反馈", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                ShowProtectedMessageBox("打开问题反馈页面失败。", "问题反馈", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -653,14 +644,14 @@ namespace ExamClock
             }
             if (normalized == "beta")
             {
-                ShowProtectedMessageBox("beta版本可抢先体验新功能，但可能存在不稳定性，不推荐选择", "更新通道", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                ShowProtectedMessageBox("beta版本可抢先体验新功能，但可能存在不稳定性，不推荐选择", "更新通道", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             else if (current == "beta")
             {
-                ShowProtectedMessageBox("当下次正式版更新时该设备会并入正式版通道", "更新通道", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                ShowProtectedMessageBox("当下次正式版更新时该设备会并入正式版通道", "更新通道", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             configData.update_channel = normalized;
-            SaveLocalSettings(null);
+            SaveLocalSettings();
             RequestRedraw(true);
         }
 
@@ -671,7 +662,7 @@ namespace ExamClock
                 return;
             }
             configData.theme_mode = modeName;
-            SaveLocalSettings(null);
+            SaveLocalSettings();
             settingsVisible = false;
             RequestRedraw(true);
         }
@@ -679,7 +670,7 @@ namespace ExamClock
         private void HandleToggleSeewoGuard()
         {
             configData.prevent_seewo_screensaver = true;
-            SaveLocalSettings(null);
+            SaveLocalSettings();
             StartCoreIfNeeded();
             RequestRedraw(true);
         }
@@ -691,14 +682,14 @@ namespace ExamClock
             {
                 brandVisibleUntil = GetNowSeconds() + 300.0;
             }
-            SaveLocalSettings(null);
+            SaveLocalSettings();
             RequestRedraw(true);
         }
 
         private void HandleToggleSmartQuietMorning()
         {
             configData.smart_start_quiet_morning = !configData.smart_start_quiet_morning;
-            SaveLocalSettings(null);
+            SaveLocalSettings();
             StartCoreIfNeeded();
             RequestRedraw(true);
         }
@@ -706,7 +697,7 @@ namespace ExamClock
         private void HandleToggleSmartQuietEvening()
         {
             configData.smart_start_quiet_evening = !configData.smart_start_quiet_evening;
-            SaveLocalSettings(null);
+            SaveLocalSettings();
             StartCoreIfNeeded();
             RequestRedraw(true);
         }
@@ -727,16 +718,16 @@ namespace ExamClock
             {
                 pendingSmartStartLevel = -1;
                 configData.smart_start_reference_level = level;
-                SaveLocalSettings(null);
+                SaveLocalSettings();
                 StartCoreIfNeeded();
                 RequestRedraw(true);
                 return;
             }
             pendingSmartStartLevel = level;
             configData.smart_start_reference_level = 1;
-            SaveLocalSettings(null);
+            SaveLocalSettings();
             StartCoreIfNeeded();
-            ShowProtectedMessageBox("经长期验证，15分钟为最理想的启动时间", "智能启动", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+            ShowProtectedMessageBox("经长期验证，15分钟为最理想的启动时间", "智能启动", MessageBoxButtons.OK, MessageBoxIcon.Information);
             RequestRedraw(true);
         }
 
@@ -755,7 +746,7 @@ namespace ExamClock
         private void HandleClearShutdownTime()
         {
             configData.scheduled_shutdown_time = string.Empty;
-            SaveLocalSettings(null);
+            SaveLocalSettings();
             StartCoreIfNeeded();
             shutdownTimeEditorExpanded = false;
             shutdownEditHour = string.Empty;
@@ -772,10 +763,10 @@ namespace ExamClock
                 return;
             }
             configData.enhanced_foreground = !configData.enhanced_foreground;
-            SaveLocalSettings(null);
+            SaveLocalSettings();
             lastForceTopmostTime = 0.0;
             ClearTempTopmost();
-            MaybeForceTopmost(new double?(GetNowSeconds()));
+            MaybeForceTopmost(GetNowSeconds());
             RequestRedraw(true);
         }
 
@@ -787,7 +778,7 @@ namespace ExamClock
             }
             bool wasExamMode = IsExamMode();
             configData.normal_mode_size = value;
-            SaveLocalSettings(null);
+            SaveLocalSettings();
             InvalidateFontCaches();
             if (!wasExamMode)
             {
@@ -814,14 +805,14 @@ namespace ExamClock
             double now = GetNowSeconds();
             UpdateBrandVisibility(now);
             UpdatePendingExitClick(now);
-            MaybeForceTopmost(new double?(now));
-            string renderState = BuildRenderState(new double?(now));
+            MaybeForceTopmost(now);
+            string renderState = BuildRenderState(now);
             if (renderDirty || renderState != lastRenderState)
             {
                 lastRenderState = renderState;
                 RequestRedraw(false);
             }
-            clockTimer.Interval = GetNextTickMs(new double?(now));
+            clockTimer.Interval = GetNextTickMs(now);
             if (!clockTimer.Enabled)
             {
                 clockTimer.Start();

@@ -293,7 +293,7 @@ namespace ExamClock {
             this.DrawSettingsTabs(g, contentLeft, tabTop);
 
             float pageTop = tabTop + this.tabH + this.Ui(14f);
-            RectangleF pageRect = new RectangleF(contentLeft, pageTop, (float)contentWidth, (top + boxH) - 18f - pageTop);
+            RectangleF pageRect = new RectangleF(contentLeft, pageTop, contentWidth, (top + boxH) - 18f - pageTop);
             using (GraphicsPath pagePath = this.CreateRoundRectPath(pageRect, this.Ui(18f)))
             using (SolidBrush pageFill = new SolidBrush(Color.FromArgb(16, 16, 16)))
             using (Pen pagePen = new Pen(Color.FromArgb(35, 35, 35), 1f)) {

@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using ExamClock.SharedUi;
-using ExamClock;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;

@@ -11,7 +11,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using ExamClock;
 using ExamClock.SharedUi;
 using ExamClock.SharedCore;
 

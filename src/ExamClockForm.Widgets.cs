@@ -17,10 +17,9 @@ namespace ExamClock
         {
             SegmentMetrics m = ResolveSegmentMetrics(metrics);
             float cx = x;
-            string s = text;
-            for (int i = 0; i < s.Length; i++)
+            for (int i = 0; i < text.Length; i++)
             {
-                char ch = s[i];
+                char ch = text[i];
                 if (ch == ':')
                 {
                     DrawSegmentColon(g, cx, y, color, m);

@@ -20,7 +20,7 @@ namespace ExamClock
             settingsUiScale = this.GetSettingsUiScale();
 
             this.digitH = (int)((int)((double)screenH / 5.5) * 0.468f * 1.5f);
-            this.digitW = ((int)((double)this.digitH * 0.69f));
+            this.digitW = (int)((double)this.digitH * 0.69f);
             this.segT = Math.Max(16, (int)((double)this.digitH * 0.195f));
             this.bevel = Math.Max(7, (int)((double)this.segT * 0.33f));
             this.segGap = Math.Max(1, (int)((double)this.segT * 0.08f));
@@ -37,18 +37,18 @@ namespace ExamClock
             this.noteH = this.noteFontSize + 18;
             this.examPanelW = this.clockW + innerPadX * 2 + rightSafePad;
             this.examPanelH = this.clockH + innerPadY * 2 + noteH;
-            this.settingsBoxW = Math.Min(screenW - (int)this.Ui(52f), (int)((float)Math.Max(860, (int)((float)screenW * 0.44f)) * 1.1f));
+            this.settingsBoxW = Math.Min(screenW - (int)this.Ui(52f), (int)(Math.Max(860, (int)(screenW * 0.44f)) * 1.1f));
             this.settingsBoxH = Math.Min(screenH - (int)this.Ui(42f), 572);
-            this.settingsInnerPad = (int)Math.Round(19.8000011444092d);
-            this.settingsHeaderH = (int)Math.Round(48.4000015258789d);
-            this.tabH = (int)Math.Round(39.6000022888184d);
-            this.tabGap = Math.Max(5, (int)Math.Round(6.60000038146973d));
+            this.settingsInnerPad = 20;
+            this.settingsHeaderH = 48;
+            this.tabH = 40;
+            this.tabGap = 7;
             int availablePanelW = Math.Max(360, this.settingsBoxW - settingsInnerPad * 2);
-            this.tabW = Math.Max(66, (int)Math.Floor((float)(availablePanelW - tabGap * (ExamClockForm.TabNames.Length - 1)) / ExamClockForm.TabNames.Length));
-            this.entryW = (int)Math.Round(165d);
-            this.entryH = (int)Math.Round(52.8000030517578d);
-            this.entryMargin = (int)Math.Round(19.8000011444092d);
-            this.previewExamMetrics = this.MakeSegmentMetrics((int)Math.Round(55d));
+            this.tabW = Math.Max(66, (int)Math.Floor((float)(availablePanelW - tabGap * (TabNames.Length - 1)) / TabNames.Length));
+            this.entryW = 165;
+            this.entryH = 53;
+            this.entryMargin = 20;
+            this.previewExamMetrics = this.MakeSegmentMetrics(55);
             if (aiInputBox != null)
             {
                 aiInputBox.Font = CreateUiFont(13.25f);
@@ -61,8 +61,8 @@ namespace ExamClock
         {
             const float baselineW = 1920f;
             const float baselineH = 1080f;
-            float byHeight = (float)screenH / baselineH;
-            float byWidth = (float)screenW / baselineW;
+            float byHeight = screenH / baselineH;
+            float byWidth = screenW / baselineW;
             float scale = Math.Min(byHeight, byWidth) * 1.1f;
             return Math.Min(1.2f, Math.Max(1.1f, scale));
         }
@@ -224,7 +224,7 @@ namespace ExamClock
 
         private void MaybeForceTopmost(double? nowTs = null)
         {
-            double now = nowTs.HasValue ? (double)nowTs : this.GetNowSeconds();
+            double now = nowTs ?? this.GetNowSeconds();
             this.TryFinalizeFeedbackReturn(now);
             if (feedbackFormPendingReturn && feedbackFormLostFocus && !this.IsThisWindowForeground())
             {
@@ -292,7 +292,7 @@ namespace ExamClock
                 return value;
             }
             float[] bounds = GetNormalModeBounds();
-            value = FitFontSize("88:88:88", "Arial", (int)((float)screenW * bounds[0]), (int)((float)screenH * bounds[1]), 42, Math.Max(96, (int)((float)screenH * bounds[2])), FontStyle.Bold);
+            value = FitFontSize("88:88:88", "Arial", (int)(screenW * bounds[0]), (int)(screenH * bounds[1]), 42, Math.Max(96, (int)(screenH * bounds[2])), FontStyle.Bold);
             normalModeFontCache[cacheKey] = value;
             return value;
         }
@@ -448,13 +448,13 @@ namespace ExamClock
             {
                 return true;
             }
-            double now = nowTs.HasValue ? (double)nowTs : this.GetNowSeconds();
+            double now = nowTs ?? this.GetNowSeconds();
             return now < brandVisibleUntil;
         }
 
         private void UpdateBrandVisibility(double? nowTs = null)
         {
-            double now = nowTs.HasValue ? (double)nowTs : this.GetNowSeconds();
+            double now = nowTs ?? this.GetNowSeconds();
             var runtime = GetActiveControlRuntimeState();
             string stateKey = string.Format("{0}|{1}|{2}|{3}|{4}|{5}", IsExamMode(), runtime != null ? runtime.active_time_no : 0, runtime != null ? runtime.control_mode : string.Empty, runtime != null ? runtime.display_title : string.Empty, runtime != null ? string.Join("\n", runtime.footer_lines ?? new List<string>()) : string.Empty, runtime != null && runtime.temp_settings != null ? runtime.temp_settings.ToSignature() : "-");
             if (!GetEffectiveLocalSettings().immersive_display)
@@ -579,7 +579,7 @@ namespace ExamClock
             {
                 return;
             }
-            double now = nowTs.HasValue ? (double)nowTs : this.GetNowSeconds();
+            double now = nowTs ?? this.GetNowSeconds();
             bool focusedAgain = this.IsThisWindowForeground();
             if (!feedbackFormLostFocus)
             {
@@ -605,7 +605,7 @@ namespace ExamClock
 
         private HintInfo GetHintInfo(double? nowTs = null)
         {
-            double now = nowTs.HasValue ? (double)nowTs : this.GetNowSeconds();
+            double now = nowTs ?? this.GetNowSeconds();
             bool showPrompt = true;
             ControlRuntimeState runtime = GetActiveControlRuntimeState();
             if (runtime != null && runtime.strict_mode)

@@ -940,7 +940,7 @@ namespace ExamClock
             };
         }
 
-        private static readonly string CURRENT_SHORT_VERSION = ParseShortVersion("考试时钟2.5.3 (23) 20260603");
+        private static readonly string CURRENT_SHORT_VERSION = ParseShortVersion(CURRENT_VERSION_LABEL);
 
         private static readonly string CURRENT_BRAND_VERSION_TEXT = "ExamClock · " + CURRENT_SHORT_VERSION;
 

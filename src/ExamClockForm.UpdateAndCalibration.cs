@@ -124,7 +124,7 @@ namespace ExamClock
                 return false;
             }
 
-            return (GetNowUnixSeconds() - configData.build_first_seen_ts) >= (2L * 24L * 60L * 60L);
+            return (GetNowUnixSeconds() - configData.build_first_seen_ts) >= (FEEDBACK_PROMPT_DELAY_DAYS * 24L * 60L * 60L);
         }
 
         private bool ShouldHighlightFeedbackButton()

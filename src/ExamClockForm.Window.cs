@@ -661,7 +661,7 @@ namespace ExamClock
 
         private string GetAboutVersionText()
         {
-            return "版本 考试时钟2.5.3 (23) 20260603";
+            return "版本 " + CURRENT_VERSION_LABEL;
         }
 
         private string GetAboutChangelogText()

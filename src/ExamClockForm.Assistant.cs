@@ -20,7 +20,7 @@ namespace ExamClock
         {
             if (!aiModelMenuVisible || settingsVisible || broadcastHelpVisible || aiHelpVisible) return;
 
-            AddClickRegion(0, 0, screenW, screenH, "dismiss_ai_model_menu", null);
+            AddClickRegion(0, 0, screenW, screenH, "dismiss_ai_model_menu");
 
             float panelW = Math.Min(Ui(520), screenW - Ui(80));
             float itemH = Ui(74);
@@ -335,7 +335,7 @@ namespace ExamClock
             SetAiReply("小L帮帮正在处理…", 10);
 
             string selectedTier = structuredPro ? "pro" : GetAiModelTier();
-            AiQuotaReservation reservation = await Task.Run<AiQuotaReservation>(() => AiUsageStore.TryReserveModel(baseDir, selectedTier));
+            AiQuotaReservation reservation = await Task.Run(() => AiUsageStore.TryReserveModel(baseDir, selectedTier));
             if (!reservation.Success)
             {
                 aiSending = false;
@@ -359,7 +359,7 @@ namespace ExamClock
                 }
 
                 string prompt = BuildAiSystemPrompt(reservation.Tier, reservation.Snapshot, structuredPro);
-                AiSendResult result = await Task.Run<AiSendResult>(() => AiAssistantClient.Send(reservation.Tier, prompt, userText));
+                AiSendResult result = await Task.Run(() => AiAssistantClient.Send(reservation.Tier, prompt, userText));
                 if (!result.Success)
                 {
                     SetAiReply(result.ErrorMessage, 26);

@@ -276,6 +276,7 @@ namespace ExamClock
             }
             catch
             {
+                ShowProtectedMessageBox("更新失败。", "更新提示", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -530,7 +531,7 @@ namespace ExamClock
             Match m = Regex.Match(text, "\"TimeOffsetSeconds\"\\s*:\\s*(-?\\d+(?:\\.\\d+)?)");
             if (m.Success)
             {
-                return float.Parse(m.Groups[1].Value);
+                return float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
             }
 
             throw new InvalidDataException("Settings.json 中未找到 TimeOffsetSeconds 字段");

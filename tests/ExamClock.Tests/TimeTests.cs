@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using ExamClock.SharedCore;
 using Xunit;
@@ -63,27 +65,36 @@ namespace ExamClock.Tests
         }
 
         [Fact]
-        public void ClassIsland_offset_is_read_at_the_root_or_deeper_and_is_0_without_field_or_file()
+        public void ClassIsland_offset_is_read_at_the_root_or_deeper_in_a_comma_decimal_culture_and_is_0_without_field_or_file()
         {
             string file = ClockDriver.PathOf("Settings.json");
             var cases = new[]
             {
                 Tuple.Create("{\"TimeOffsetSeconds\": -3.5, \"Other\": 1}", -3.5f),
-                Tuple.Create("{\"Profile\": {\"Timing\": {\"TimeOffsetSeconds\": 7}}}", 7f),
+                Tuple.Create("{\"Profile\": {\"Timing\": {\"TimeOffsetSeconds\": 7.5}}}", 7.5f),
                 Tuple.Create("{\"Other\": 1}", 0f),
                 Tuple.Create((string)null, 0f)
             };
-            foreach (var item in cases)
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
             {
-                File.Delete(file);
-                if (item.Item1 != null)
+                foreach (var item in cases)
                 {
-                    File.WriteAllText(file, item.Item1);
+                    File.Delete(file);
+                    if (item.Item1 != null)
+                    {
+                        File.WriteAllText(file, item.Item1);
+                    }
+                    using (var clock = new ClockDriver(settings => { settings.use_classisland_offset = true; settings.classisland_settings_path = file; }))
+                    {
+                        Assert.Equal(item.Item2, Offset(clock));
+                    }
                 }
-                using (var clock = new ClockDriver(settings => { settings.use_classisland_offset = true; settings.classisland_settings_path = file; }))
-                {
-                    Assert.Equal(item.Item2, Offset(clock));
-                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
             }
         }
 

@@ -56,7 +56,7 @@ namespace ExamClock.Tests
         }
 
         [Fact]
-        public void Check_update_is_off_in_development_mode_and_reports_a_missing_or_failing_updater()
+        public void Check_update_is_off_in_development_mode_and_reports_a_missing_or_failing_updater_or_one_that_does_not_start()
         {
             var cases = new[] { Tuple.Create("version.json", "exit 0", "当前处于开发模式，已禁用更新"), Tuple.Create("no-updater", (string)null, "未找到更新程序。"), Tuple.Create("x", "exit 3", "检查更新失败。") };
             foreach (var item in cases)
@@ -72,6 +72,15 @@ namespace ExamClock.Tests
                     Assert.Contains(item.Item3, said.Single());
                 }
                 File.Delete(ClockDriver.PathOf(item.Item1));
+            }
+
+            using (var clock = new ClockDriver())
+            {
+                Updater(ReadyUpdater().Replace("exit 20", "chmod -x \"$0\"\nexit 20"));
+                clock.OpenTab("关于");
+                var said = ClockDriver.Answering(() => clock.Click("check_update_now"), dialog => ClockDriver.Click(dialog, "3秒极速更新"), dialog => ClockDriver.Press(dialog, DialogResult.OK));
+                Assert.Contains("更新失败。", said.Last());
+                Assert.False(clock.Closed);
             }
             Assert.Single(File.ReadAllLines(Calls));
         }
